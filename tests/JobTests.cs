@@ -62,7 +62,7 @@ public class JobTests {
             Assert.False(form.IsDisposed);
             Bitmap shot = Ui.Draw(form);
             Assert.True(Ui.Shows(shot, new Rectangle(8, 0, 201, 38), g => {
-                using (var dim = new SolidBrush(Color.FromArgb(150, 150, 165)))
+                using (var dim = new SolidBrush(Ui.Get<Color>(null, "Dim")))
                     g.DrawString("no nvidia-smi", Ui.Get<Font>(form, "captionFont"), dim, 8, 12);
             }));
         });

@@ -20,7 +20,6 @@ internal static class Ui {
         Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
     private static readonly string UserPath = Environment.GetEnvironmentVariable("PATH");
     public static readonly Type Widget;
-    public static readonly Color Off = Color.FromArgb(42, 42, 46);
 
     static Ui() {
         // PerfWidget.pos lies in Mono's ApplicationData, which follows XDG_CONFIG_HOME; it must be
@@ -30,7 +29,7 @@ internal static class Ui {
         Widget = Assembly.Load("PerfWidget").GetType("PerfWidget");
     }
 
-    public static string PosFile { get { return (string)Widget.GetField("PosFile", Any).GetValue(null); } }
+    public static string PosFile { get { return Get<string>(null, "PosFile"); } }
 
     // Runs a test on a thread of its own, whose messages Pump handles, and closes its windows.
     public static void Run(Action body) {
@@ -104,7 +103,7 @@ internal static class Ui {
 
     public static int Lit(Bitmap shot, int x) {
         int lit = 0;
-        for (int i = 0; i < 10; i++) if (Block(shot, x, i).ToArgb() != Off.ToArgb()) lit++;
+        for (int i = 0; i < 10; i++) if (Block(shot, x, i) != Get<Color>(null, "Off")) lit++;
         return lit;
     }
 
@@ -112,7 +111,7 @@ internal static class Ui {
     public static bool Shows(Bitmap shot, Rectangle region, Action<Graphics> draw) {
         using (var expected = new Bitmap(shot.Width, shot.Height))
         using (Graphics g = Graphics.FromImage(expected)) {
-            g.Clear(Color.FromArgb(17, 17, 17));
+            g.Clear(Get<Color>(null, "Back"));
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             draw(g);
             for (int x = region.Left; x < region.Right; x++)
@@ -127,7 +126,7 @@ internal static class Ui {
         int x = GpuX(j) + 13;
         return Shows(shot, new Rectangle(x, 0, 56, 38), g => {
             g.DrawString(value, Get<Font>(form, "valueFont"), Brushes.White, x, 1);
-            using (var dim = new SolidBrush(Color.FromArgb(150, 150, 165)))
+            using (var dim = new SolidBrush(Get<Color>(null, "Dim")))
                 g.DrawString(caption, Get<Font>(form, "captionFont"), dim, x + 1, 19);
         });
     }
