@@ -256,8 +256,7 @@ internal class PerfWidget : Form {
     }
 
     private int DrawGpu(Graphics g, int x, double share, string value, string caption) {
-        int meterW = S(GpuMeterW);
-        DrawMeter(g, x, meterW, share);
+        DrawMeter(g, x, S(GpuMeterW), share);
 
         int gx = x + S(Pad + 10);
         using (var ink = new SolidBrush(Ink))
