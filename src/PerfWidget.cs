@@ -238,7 +238,7 @@ internal class PerfWidget : Form {
 
         // A little air above and below the blocks.
         int top = S(Pad), bottom = S(H - Pad);
-        float cell = (bottom - top) / 10f;
+        float cell = (bottom - top) / (float)Blocks;
         int gap = Math.Max(1, S(1));
         // Any nonzero share lights at least one block. A share of 0.03 rounds to 0 but still shows
         // 1, and 0.44 shows 4.
@@ -250,7 +250,7 @@ internal class PerfWidget : Form {
             RectangleF r = new RectangleF(x, y + gap, w, cell - gap);
             // Each block takes the colour of its band's top. Blocks 1 to 5 are green, 6 is yellow,
             // 7 and 8 are orange, and 9 and 10 are red.
-            Color c = i < lit ? ColorFor((i + 1) / 10.0) : Off;
+            Color c = i < lit ? ColorFor((i + 1) / (double)Blocks) : Off;
             using (var b = new SolidBrush(c)) g.FillRectangle(b, r);
         }
     }
